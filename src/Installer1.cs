@@ -543,12 +543,12 @@ namespace CustomActions {
 				{
 					// With Windows auth no database is named, so the login's default database
 					// applies until "USE master" runs.
-					strConn = string.Format( "Application Name='DorlaRen Vault Server Installation'; Connection Reset='false'; Server={0}; Integrated Security='true'",
+					strConn = string.Format( "Application Name='DorlaRen Vault Server Installation'; Server={0}; Integrated Security='true'",
 						_sqlserver );
 				}
 				else
 				{
-					strConn = string.Format("Application Name='DorlaRen Vault Server Installation'; Connection Reset='false'; Server={0}; Database={1}; UID={2}; PWD={3}",
+					strConn = string.Format("Application Name='DorlaRen Vault Server Installation'; Server={0}; Database={1}; UID={2}; PWD={3}",
 						_sqlserver, MASTER_DB, _sqlLogin, _sqlLoginPw );
 				}
 				_myConn = new SqlConnection( strConn );
