@@ -27,6 +27,7 @@ namespace CustomActions
             // The check runs after the base install, so a running DevEnv process aborts the
             // install and triggers rollback.
             EnsureApplicationsShutdown();
+            InstallProjectComponents();
         }
 
         public override void Commit(IDictionary savedState)
@@ -59,6 +60,7 @@ namespace CustomActions
                 base.Uninstall(savedState);
             }
 
+            RevertProjectInstallChanges();
             SetupDevEnv(true);
         }
 
@@ -70,6 +72,7 @@ namespace CustomActions
             {
                 base.Rollback(savedState);
             }
+            RevertProjectInstallChanges();
         }
 
         private void InstallProjectComponents()
