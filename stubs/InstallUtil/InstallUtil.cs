@@ -1,6 +1,7 @@
 // Stand-in for InstallUtil.exe, the host that runs an assembly's installers. Mono's own
 // installutil passes no parameters, and its InstallContext keeps the leading '/' of each name
-// and lowercases the values, so this one fills the Context itself.
+// and lowercases the values, so this one fills the Context itself. A bare /NAME is "true", the
+// one value that Mono's InstallContext.IsParameterTrue accepts.
 //   mono InstallUtil.exe [/u] [/NAME=value ...] path/to/CustomActions.dll
 using System;
 using System.Collections;
@@ -22,10 +23,10 @@ static class InstallUtil
 		{
 			if (arg == "/u" || arg == "-u")
 				uninstall = true;
+			else if (File.Exists(arg))
+				assemblyPath = Path.GetFullPath(arg);
 			else if (arg.StartsWith("/") || arg.StartsWith("-"))
 				parameters.Add(arg.Substring(1));
-			else
-				assemblyPath = Path.GetFullPath(arg);
 		}
 		if (assemblyPath == null)
 		{
@@ -44,7 +45,7 @@ static class InstallUtil
 				foreach (string parameter in parameters)
 				{
 					int eq = parameter.IndexOf('=');
-					installer.Context.Parameters[eq < 0 ? parameter : parameter.Substring(0, eq)] = eq < 0 ? string.Empty : parameter.Substring(eq + 1);
+					installer.Context.Parameters[eq < 0 ? parameter : parameter.Substring(0, eq)] = eq < 0 ? "true" : parameter.Substring(eq + 1);
 				}
 				installers.Add(installer);
 			}
