@@ -189,8 +189,8 @@ def split_args(text):
 # --- a session ------------------------------------------------------------------------------
 
 class Session:
-    def __init__(self, login, database):
-        self.login, self.home = login, database
+    def __init__(self, database):
+        self.home = database
         self.db, self.conn = None, None
         self.use(database)
 
@@ -432,8 +432,9 @@ def us_varchar(s):
     return struct.pack("<H", len(s)) + s.encode("utf-16-le")
 
 
-def done(token, status, count):
-    return struct.pack("<BHHQ", token, status | (0x10 if count is not None else 0), 0xC1, count or 0)
+def done(token, status, count, select=False):
+    # CurCmd: the client counts rows affected only for what is not a SELECT (0xC1).
+    return struct.pack("<BHHQ", token, status | (0x10 if count is not None else 0), 0xC1 if select else 0xC3, count or 0)
 
 
 def error_token(number, message, klass=16):
@@ -614,7 +615,7 @@ class Handler(socketserver.BaseRequestHandler):
             self.send_message(error_token(18456, "Login failed for user '%s'." % user, 14) + done(0xFD, 0x02, None))
             return False
         try:
-            self.session = Session(row[0], database)
+            self.session = Session(database)
         except SqlError:
             self.send_message(error_token(4060, "Cannot open database \"%s\" requested by the login. The login failed." % database, 11)
                               + error_token(18456, "Login failed for user '%s'." % user, 14) + done(0xFD, 0x02, None))
@@ -650,7 +651,7 @@ class Handler(socketserver.BaseRequestHandler):
             if columns is not None:
                 out += result_set(columns, rows)
             more = 0x01 if (i < len(results) - 1 or kind == 0x03) else 0
-            out += done(token, more | (0x02 if failed else 0), count)
+            out += done(token, more | (0x02 if failed else 0), count, columns is not None)
         if not results:
             out += done(token, 0x01 if kind == 0x03 else 0, None)
         if kind == 0x03:
