@@ -50,6 +50,11 @@ for _name in ("nvarchar", "ntext", "sysname", "nchar", "varchar", "text"):
     sqlite3.register_converter(_name, lambda b: b.decode("utf-8"))
 
 
+def version():
+    """--version as numbers: major, minor, build."""
+    return [int(p) for p in OPTS.version.split(".")]
+
+
 def db_path(name):
     return os.path.join(OPTS.data, name.lower() + ".db")
 
@@ -118,8 +123,8 @@ def literal(text):
     return text[text.index("'") + 1:-1].replace("''", "'")
 
 
-def split_statements(sql):
-    """Splits on ';' and on line ends outside parentheses and literals."""
+def split(sql, separators):
+    """Splits on the separators where they stand outside parentheses and literals."""
     parts, cur, depth = [], [], 0
     for kind, text in scan(sql):
         if kind == "str":
@@ -127,7 +132,7 @@ def split_statements(sql):
             continue
         for c in text:
             depth += (c == "(") - (c == ")")
-            if depth == 0 and c in ";\n":
+            if depth == 0 and c in separators:
                 parts.append("".join(cur))
                 cur = []
             else:
@@ -170,22 +175,6 @@ def matching_paren(text, start):
     raise SqlError(102, "Incorrect syntax near '('.")
 
 
-def split_args(text):
-    args, cur = [], []
-    for kind, part in scan(text):
-        if kind == "str":
-            cur.append(part)
-            continue
-        for c in part:
-            if c == ",":
-                args.append("".join(cur).strip())
-                cur = []
-            else:
-                cur.append(c)
-    args.append("".join(cur).strip())
-    return [a for a in args if a]
-
-
 # --- a session ------------------------------------------------------------------------------
 
 class Session:
@@ -211,7 +200,7 @@ class Session:
         if re.match(r"CREATE\s+PROC", stripped, re.I):
             statements = [stripped]
         else:
-            statements = split_statements(sql)
+            statements = split(sql, ";\n")
         for i, stmt in enumerate(statements):
             try:
                 self.execute(stmt, variables, results, first=i == 0)
@@ -265,7 +254,7 @@ class Session:
             return results.append((None, None, None))
         m = re.match(r"DECLARE\s+(.*)$", stmt, re.I | re.S)
         if m:
-            for decl in split_args(m.group(1)):
+            for decl in split(m.group(1), ","):
                 variables[decl.split()[0]] = None
             return results.append((None, None, None))
         m = re.match(r"SET\s+(@@?\w+)\s*=\s*(.*)$", stmt, re.I | re.S)
@@ -319,7 +308,7 @@ class Session:
     # Arguments as (name or None, value, output variable or None).
     def parse_args(self, text, variables):
         args = []
-        for arg in split_args(text):
+        for arg in split(text, ","):
             m = re.match(r"(?:(@\w+)\s*=\s*)?(.*?)(\s+OUT(?:PUT)?)?$", arg, re.I | re.S)
             value, out = m.group(2).strip(), None
             if value.startswith("@"):
@@ -343,7 +332,7 @@ class Session:
         if callable(proc):
             return proc(self, [a[1] for a in args], results)
         params = []
-        for p in split_args(proc[0]):
+        for p in split(proc[0], ","):
             words = p.split()
             params.append((words[0], words[-1].upper() in ("OUT", "OUTPUT")))
         local = {p[0]: None for p in params}
@@ -370,8 +359,8 @@ class Session:
         results.append((["DATABASE_NAME", "DATABASE_SIZE", "REMARKS"], rows, len(rows)))
 
     def xp_msver(self, args, results):
-        parts = [int(p) for p in OPTS.version.split(".")]
-        rows = [[2, "ProductVersion", parts[0] * 65536 + parts[1], OPTS.version]]
+        major, minor, build = version()
+        rows = [[2, "ProductVersion", major * 65536 + minor, OPTS.version]]
         results.append((["Index", "Name", "Internal_Value", "Character_Value"], rows, 1))
 
     def sp_addlogin(self, args, results):
@@ -589,7 +578,7 @@ class Handler(socketserver.BaseRequestHandler):
                 self.session.conn.close()
 
     def prelogin(self):
-        major, minor, build = [int(p) for p in OPTS.version.split(".")]
+        major, minor, build = version()
         options = [(0x00, struct.pack(">BBHH", major, minor, build, 0)), (0x01, b"\x02"),
                    (0x02, b"\x00"), (0x03, struct.pack(">I", threading.get_ident() & 0xFFFFFFFF)), (0x04, b"\x00")]
         offset = len(options) * 5 + 1
@@ -620,7 +609,7 @@ class Handler(socketserver.BaseRequestHandler):
             self.send_message(error_token(4060, "Cannot open database \"%s\" requested by the login. The login failed." % database, 11)
                               + error_token(18456, "Login failed for user '%s'." % user, 14) + done(0xFD, 0x02, None))
             return False
-        major, minor, build = [int(p) for p in OPTS.version.split(".")]
+        major, minor, build = version()
         ack = bytes([1]) + bytes([0x74, 0, 0, 4]) + b_varchar("Microsoft SQL Server") + struct.pack(">BBH", major, minor, build)
         reply = (env_change(1, database, "master") + env_change(4, str(self.packet_size), "4096")
                  + env_change(7, COLLATION_BYTES, b"") + struct.pack("<BH", 0xAD, len(ack)) + ack + done(0xFD, 0, None))
