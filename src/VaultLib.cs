@@ -2,7 +2,6 @@ namespace VaultLib {
 	#region using
 
 	using System;
-	using System.IO;
 	using System.Security.Cryptography;
 	using System.Text;
 

@@ -24,9 +24,7 @@ namespace CustomActions.Tests
 			using (RegistryKey key = Registry.LocalMachine.CreateSubKey(VsKey))
 				key.SetValue("InstallDir", _vs);
 			_assemblies = Path.Combine(_vs, "PrivateAssemblies");
-			Directory.CreateDirectory(Path.Combine(_target, "ProjectBin"));
-			foreach (string name in new[] { "ProjectBin/" + Common, "ProjectBin/" + Project, "psm_oms.dll", "Interop.ProductStudio.dll", "ReadMe.htm" })
-				File.WriteAllText(Path.Combine(_target, name), "payload " + name);
+			Host.AddInPayload(_target);
 		}
 
 		CustomActionsInstaller NewInstaller()

@@ -33,6 +33,26 @@ namespace CustomActions.Tests
 			return dir;
 		}
 
+		// The Vault Server install folder in a fresh root, with the shipped shadow folder config
+		// beside it; returns the install folder, ending in '/'.
+		public static string VaultFolders()
+		{
+			string root = NewFolder();
+			string shadow = Path.Combine(root, "VaultShadowFolder");
+			Directory.CreateDirectory(shadow);
+			Directory.CreateDirectory(Path.Combine(root, "VaultService"));
+			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VaultShadowFolder.config"), Path.Combine(shadow, "VaultShadowFolder.config"));
+			return Path.Combine(root, "VaultService") + "/";
+		}
+
+		// The add-in's payload in TARGETDIR, each file holding "payload <its name>".
+		public static void AddInPayload(string target)
+		{
+			Directory.CreateDirectory(Path.Combine(target, "ProjectBin"));
+			foreach (string name in new[] { "ProjectBin/Microsoft.TeamFoundation.OfficeIntegration.Common.dll", "ProjectBin/Microsoft.TeamFoundation.OfficeIntegration.Project.dll", "psm_oms.dll", "Interop.ProductStudio.dll", "ReadMe.htm" })
+				File.WriteAllText(Path.Combine(target, name), "payload " + name);
+		}
+
 		// Gives the installer a Context as the host does, from NAME=value pairs.
 		public static T WithContext<T>(T installer, params string[] args) where T : Installer
 		{

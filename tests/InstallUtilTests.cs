@@ -34,13 +34,8 @@ namespace CustomActions.Tests
 			string common = Path.Combine(vs, "PrivateAssemblies/Microsoft.TeamFoundation.OfficeIntegration.Common.dll");
 			string shipped = File.ReadAllText(common);
 
-			string root = Host.NewFolder();
-			string target = Path.Combine(root, "VaultService") + "/";
-			Directory.CreateDirectory(Path.Combine(target, "ProjectBin"));
-			Directory.CreateDirectory(Path.Combine(root, "VaultShadowFolder"));
-			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VaultShadowFolder.config"), Path.Combine(root, "VaultShadowFolder/VaultShadowFolder.config"));
-			foreach (string name in new[] { "ProjectBin/Microsoft.TeamFoundation.OfficeIntegration.Common.dll", "ProjectBin/Microsoft.TeamFoundation.OfficeIntegration.Project.dll", "psm_oms.dll", "Interop.ProductStudio.dll", "ReadMe.htm" })
-				File.WriteAllText(Path.Combine(target, name), "payload");
+			string target = Host.VaultFolders();
+			Host.AddInPayload(target);
 
 			string temp = Host.NewFolder();
 			using (SqlServer sql = new SqlServer())
@@ -49,7 +44,7 @@ namespace CustomActions.Tests
 				Assert.True(File.Exists(state));
 				Assert.True(File.Exists(Path.Combine(target, "Web.config")));
 				Assert.Equal("1.1.0.0", sql.Scalar("SELECT schemaversion FROM tblschemaversions"));
-				Assert.Equal("payload", File.ReadAllText(common));
+				Assert.Equal("payload ProjectBin/Microsoft.TeamFoundation.OfficeIntegration.Common.dll", File.ReadAllText(common));
 				Assert.Contains("Install completed successfully.", File.ReadAllText(Path.Combine(temp, "vault_install.log")));
 
 				Assert.Equal(0, InstallUtil(temp, "/u", dll));

@@ -18,17 +18,10 @@ namespace CustomActions.Tests
 	{
 		readonly SqlServer _sql = new SqlServer();
 		readonly string _temp = Host.NewFolder();
-		readonly string _root = Host.NewFolder();
-		readonly string _target;
-		readonly string _shadow;
+		readonly string _target = Host.VaultFolders();
 
 		public VaultServerTests()
 		{
-			_target = Path.Combine(_root, "VaultService") + "/";
-			_shadow = Path.Combine(_root, "VaultShadowFolder");
-			Directory.CreateDirectory(_target);
-			Directory.CreateDirectory(_shadow);
-			File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "VaultShadowFolder.config"), Path.Combine(_shadow, "VaultShadowFolder.config"));
 			Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\DorlaRen", false);
 		}
 
@@ -106,7 +99,7 @@ namespace CustomActions.Tests
 
 			VaultCrypto shadowCrypto = new VaultCrypto("SHADOW_FOLDER_IV_PLACEHOLDER", "SHADOW_FOLDER_KEY_PLACEHOLDER");
 			XmlDocument shadow = new XmlDocument();
-			shadow.Load(Path.Combine(_shadow, "VaultShadowFolder.config"));
+			shadow.Load(Path.Combine(_target, "../VaultShadowFolder/VaultShadowFolder.config"));
 			Assert.Equal(shadowCrypto.Encrypt("admin"), shadow.SelectSingleNode("//Login").InnerText);
 			Assert.Equal(shadowCrypto.Encrypt("Adm'n pw1"), shadow.SelectSingleNode("//Password").InnerText);
 

@@ -191,8 +191,11 @@ class Session:
         self.conn = open_db(name)
         self.db = name
 
+    # Runs SQL that names master's tables as master.x, which is main when master is current.
     def master(self, sql, args=()):
-        return self.conn.execute(sql.replace("master.", "" if self.db.lower() == "master" else "master."), args)
+        if self.db.lower() == "master":
+            sql = sql.replace("master.", "")
+        return self.conn.execute(sql, args)
 
     # Runs a batch; results is a list of (columns, rows, rowcount) with columns None for no set.
     def run_batch(self, sql, variables, results, errors):
