@@ -143,10 +143,14 @@ namespace CustomActions
                     {
                         if (File.Exists(targetFilePath))
                         {
-                            // The saved original is copied back only when a target file exists; in
-                            // every case the .Original.dll is then deleted, so after this step the
-                            // target is either the restored original or absent.
+                            // The saved original replaces the target, or is moved back where the
+                            // target is absent; the .Original.dll is then deleted, so after this
+                            // step the target is the restored original.
                             File.Copy(renamedAssembly, targetFilePath, true);
+                        }
+                        else
+                        {
+                            File.Move(renamedAssembly, targetFilePath);
                         }
 
                         File.Delete(renamedAssembly);

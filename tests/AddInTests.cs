@@ -101,6 +101,17 @@ namespace CustomActions.Tests
 
 			Assert.Equal(original, Shipped(Common));
 			Assert.Equal(new[] { Common, Project }, Array.ConvertAll(Directory.GetFiles(_assemblies), Path.GetFileName));
+
+			// A custom assembly missing from the payload fails after its shipped file was moved aside.
+			original = Shipped(Project);
+			Host.AddInPayload(_target);
+			File.Delete(Path.Combine(_target, "ProjectBin", Project));
+			Assert.Throws<InstallException>(() => NewInstaller().Install(state));
+
+			NewInstaller().Rollback(state);
+
+			Assert.Equal(original, Shipped(Project));
+			Assert.Equal(new[] { Common, Project }, Array.ConvertAll(Directory.GetFiles(_assemblies), Path.GetFileName));
 		}
 	}
 }
