@@ -321,7 +321,7 @@ namespace CustomActions {
 			try
 			{
 				// FileMode.Create replaces the previous log. The writer has no AutoFlush, which is
-				// why the code calls Flush before risky steps and before restoring stdout.
+				// why the code calls Flush before risky steps and closes it before restoring stdout.
 				FileStream fs = new FileStream(logfile,FileMode.Create);
 				_stdOut = Console.Out;
 				StreamWriter sw = new StreamWriter(fs);
@@ -523,7 +523,7 @@ namespace CustomActions {
 			//	happens in the uninstall if the install fails.
 			if( _stdOut != null )
 			{
-				Console.Out.Flush();
+				Console.Out.Close();
 				Console.SetOut( _stdOut );
 			}
 
@@ -1389,8 +1389,8 @@ namespace CustomActions {
 
 		/// <summary>
 		/// Reuses the shared _myCommand (set up in CreateDatabase with the connection and the long
-		/// timeout). Errors are only logged and never rethrown, so a failing script statement does
-		/// not stop the install.
+		/// timeout). Errors are logged and rethrown, so a failing script statement stops the
+		/// install.
 		/// </summary>
 		private void ExecuteSqlCommand( string cmd )
 		{
@@ -1417,6 +1417,7 @@ namespace CustomActions {
 				Console.WriteLine("Exception executing SQL command: " + cmd + 
 					"\r\n\tException: " + e.Message );
 				Console.Out.Flush();
+				throw;
 			} 
 			finally 
 			{

@@ -152,6 +152,12 @@ namespace CustomActions.Tests
 			Assert.Equal(VaultUserCrypt.HashPassword("admin", "new"), _sql.Scalar("SELECT password FROM tblusers WHERE userid = 1"));
 			Assert.Equal("1.1.0.0", _sql.Scalar("SELECT schemaversion FROM tblschemaversions"));
 			Assert.Throws<SqlException>(() => _sql.Connect("sgvault", "sgvaultuser", "old"));
+
+			// A kept database that the upgrade cannot bring up to date ends the install.
+			_sql.Scalar("DROP DATABASE sgvault; CREATE DATABASE sgvault", "master");
+			Assert.IsType<InstallException>(Install(_sql, "PARAMS=1", "ADMINPW=newer"));
+			Assert.Contains("Exception executing SQL command: EXEC spchangepassword", Log);
+			Assert.DoesNotContain("Install completed successfully.", Log);
 		}
 
 		[Fact]
