@@ -141,17 +141,10 @@ namespace CustomActions
                     //only rollback if our assemblies exist there
                     if (File.Exists(renamedAssembly))
                     {
-                        if (File.Exists(targetFilePath))
-                        {
-                            // The saved original replaces the target, or is moved back where the
-                            // target is absent; the .Original.dll is then deleted, so after this
-                            // step the target is the restored original.
-                            File.Copy(renamedAssembly, targetFilePath, true);
-                        }
-                        else
-                        {
-                            File.Move(renamedAssembly, targetFilePath);
-                        }
+                        // The saved original is copied back whether or not a target file exists,
+                        // then the .Original.dll is deleted, so after this step the target is the
+                        // restored original.
+                        File.Copy(renamedAssembly, targetFilePath, true);
 
                         File.Delete(renamedAssembly);
                     }
