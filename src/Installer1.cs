@@ -269,8 +269,7 @@ namespace CustomActions {
 				{
 					FormSqlCollation dlg = new FormSqlCollation(_myConn);
 
-					DialogResult result;
-					result = dlg.ShowDialog();
+					DialogResult result = dlg.ShowDialog();
 					if( result == DialogResult.OK )
 					{
 						_strDbCollation = dlg.Collation;
@@ -1196,7 +1195,7 @@ namespace CustomActions {
 
 			// Switches to master so that sp_databases and the later login procedures run in the
 			// server context, not inside sgvault.
-			string sql = string.Format("{0}",USE_MASTER_DB);
+			string sql = USE_MASTER_DB;
 			myCommand = new SqlCommand( sql, _myConn );
 			myReader = myCommand.ExecuteReader();
 			myReader.Close();			
@@ -1494,9 +1493,8 @@ namespace CustomActions {
 			{
 				object count = cmd.ExecuteScalar();
 				// Any failure of the lookup leaves hasLogon false, so a grant is tried.
-				bool bResult = ( count != null && (int)count != 0 );
-				retval = bResult;
-				hasLogon = bResult;
+				hasLogon = ( count != null && (int)count != 0 );
+				retval = hasLogon;
 			} 
 			catch( Exception sqle ) 
 			{
