@@ -1212,8 +1212,8 @@ namespace CustomActions {
 
 			// The major version comes before the first dot. SQL 2000 is major version 8, so
 			// anything lower is refused.
-			int nstart = Int32.Parse(strProdVersion.Split('.')[0]);
-			if(nstart < 8)
+			int nMajorVersion = Int32.Parse(strProdVersion.Split('.')[0]);
+			if(nMajorVersion < 8)
 			{
 				Console.WriteLine("\tSQL version is not high enough.");
 				MessageBox.Show(
